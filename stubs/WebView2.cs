@@ -39,15 +39,14 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2NewWindowRequestedEventArgs : EventArgs
     {
-        public string Uri { get; internal set; }
+        public string Uri { get; }
         public bool Handled { get; set; }
     }
 
     public class CoreWebView2WebMessageReceivedEventArgs : EventArgs
     {
-        internal string Message;
-        public string Source { get; internal set; }
-        public string TryGetWebMessageAsString() { return Message; }
+        public string Source { get; }
+        public string TryGetWebMessageAsString() { return null; }
     }
 
     public class CoreWebView2

@@ -57,11 +57,10 @@ internal sealed class Shell : IDisposable
 
     public static WebView2 Web(MainForm f) { return (WebView2)f.Controls[0]; }
     public static Label Status(MainForm f) { return (Label)f.Controls[1]; }
-    public static NotifyIcon Tray(MainForm f) { return (NotifyIcon)Field(f, "tray"); }
 
-    public static object Field(MainForm f, string name)
+    public static NotifyIcon Tray(MainForm f)
     {
-        return typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
+        return (NotifyIcon)typeof(MainForm).GetField("tray", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
     }
 
     public static void Call(MainForm f, string method)
