@@ -53,7 +53,7 @@ internal class MainForm : Form
     /// <summary>
     /// Keeps the form hidden on first show when started for the tray, but still creates the window
     /// handle so WndProc can receive WM_SHOWME and Invoke-style calls work before the user opens
-    /// it.
+    /// it. Load only fires once the form is shown, so Boot starts here instead.
     /// </summary>
     protected override void SetVisibleCore(bool value)
     {
@@ -61,6 +61,7 @@ internal class MainForm : Form
         {
             CreateHandle();
             value = false;
+            _ = Boot();
         }
         base.SetVisibleCore(value);
     }
@@ -68,7 +69,7 @@ internal class MainForm : Form
     protected override async void OnLoad(EventArgs e)
     {
         base.OnLoad(e);
-        await Boot();
+        if (!startInTray) await Boot();
     }
 
     private async Task Boot()
@@ -147,7 +148,7 @@ internal class MainForm : Form
         catch { return false; }
     }
 
-    private void ShowMain()
+    private async void ShowMain()
     {
         if (!Visible) Show();
         if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal;
@@ -155,7 +156,7 @@ internal class MainForm : Form
         BringToFront();
         // Reopening from the tray always goes back to the start page rather than wherever the user
         // left off.
-        if (web.CoreWebView2 != null) web.CoreWebView2.Navigate("http://127.0.0.1:19200" + Program.StartPath());
+        if (web.CoreWebView2 != null) web.CoreWebView2.Navigate("http://127.0.0.1:19200" + await Task.Run(() => Program.StartPath()));
     }
 
     protected override void WndProc(ref Message m)

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Threading;
 using Xunit;
 
 // 端口 19200 只有一个：测试依次运行（xunit.runner.json）
@@ -28,13 +27,18 @@ public class JobTests
     }
 
     [Fact]
-    public void TrayStartStaysHidden()
+    public void TrayStartStaysHiddenAndStillLoadsTheStartPage()
     {
-        using (var shell = new Shell(true))
+        Process service = Service.Start();
+        try
         {
-            Thread.Sleep(1000);
-            shell.Do(f => { Assert.False(f.Visible); Assert.True(f.IsHandleCreated); Assert.True(Shell.Tray(f).Visible); });
+            using (var shell = new Shell(true))
+            {
+                Assert.True(shell.WaitFor(f => Shell.Web(f).CoreWebView2 != null && Shell.Web(f).CoreWebView2.DocumentTitle == "授权"));
+                shell.Do(f => { Assert.False(f.Visible); Assert.True(f.IsHandleCreated); Assert.True(Shell.Tray(f).Visible); });
+            }
         }
+        finally { Service.Stop(service); }
     }
 
     [Fact]
