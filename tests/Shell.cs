@@ -22,7 +22,12 @@ internal sealed class Shell : IDisposable
             marshal = new Control();
             marshal.CreateControl();
             ready.Set();
-            while (true) Application.Run();
+            while (true)
+            {
+                // Application.Run 结束时把界面线程的同步上下文换成普通的，await 之后就会落到线程池上：重新开始前装回
+                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                Application.Run();
+            }
         });
         thread.IsBackground = true;
         thread.SetApartmentState(ApartmentState.STA);
