@@ -119,7 +119,7 @@ internal class MainForm : Form
             if (!Uri.TryCreate(e.Source, UriKind.Absolute, out u)) return;
             // Only the local dashboard page may ask the shell to exit or restart; messages from
             // any other origin or path are dropped.
-            if (u.GetLeftPart(UriPartial.Authority) != "http://127.0.0.1:19200") return;
+            if (u.GetLeftPart(UriPartial.Authority) != Program.BaseUrl) return;
             if (u.AbsolutePath != "/dashboard") return;
             string msg = null;
             try { msg = e.TryGetWebMessageAsString(); } catch { }
@@ -127,7 +127,7 @@ internal class MainForm : Form
             else if (msg == "restart") RestartApp();
         };
         await Program.DisableCache(web.CoreWebView2);
-        string url = "http://127.0.0.1:19200" + await Task.Run(() => Program.StartPath());
+        string url = Program.BaseUrl + await Task.Run(() => Program.StartPath());
         // A tick-based query value makes the first URL unique so a cached copy of the page is not
         // served after a fresh start.
         if (Program.FreshStart) url += (url.IndexOf("?") >= 0 ? "&" : "?") + "_=" + DateTime.UtcNow.Ticks;
@@ -156,7 +156,7 @@ internal class MainForm : Form
         BringToFront();
         // Reopening from the tray always goes back to the start page rather than wherever the user
         // left off.
-        if (web.CoreWebView2 != null) web.CoreWebView2.Navigate("http://127.0.0.1:19200" + await Task.Run(() => Program.StartPath()));
+        if (web.CoreWebView2 != null) web.CoreWebView2.Navigate(Program.BaseUrl + await Task.Run(() => Program.StartPath()));
     }
 
     protected override void WndProc(ref Message m)
