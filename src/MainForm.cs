@@ -20,7 +20,7 @@ internal class MainForm : Form
     public MainForm(bool startInTray)
     {
         this.startInTray = startInTray;
-        Text = "玉麟君特效助手";
+        Text = Program.AppTitle;
         try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
         Size = new Size(1360, 860);
         MinimumSize = new Size(960, 600);
@@ -45,7 +45,7 @@ internal class MainForm : Form
         menu.Items.Add("退出", null, delegate { ExitApp(); });
         tray.ContextMenuStrip = menu;
         tray.Icon = Icon ?? SystemIcons.Application;
-        tray.Text = "玉麟君特效助手";
+        tray.Text = Program.AppTitle;
         tray.Visible = true;
         tray.DoubleClick += delegate { ShowMain(); };
     }
@@ -103,7 +103,7 @@ internal class MainForm : Form
         catch (WebView2RuntimeNotFoundException)
         {
             status.Text = "缺少 Microsoft Edge WebView2 运行时，请安装后重新打开";
-            if (MessageBox.Show(this, "缺少 Microsoft Edge WebView2 运行时，是否打开下载页？", "玉麟君特效助手", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes)
+            if (MessageBox.Show(this, "缺少 Microsoft Edge WebView2 运行时，是否打开下载页？", Program.AppTitle, MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes)
                 Process.Start("https://go.microsoft.com/fwlink/p/?LinkId=2124703");
             return;
         }
@@ -112,7 +112,7 @@ internal class MainForm : Form
         // action.
         web.CoreWebView2.ProcessFailed += delegate { web.CoreWebView2.Reload(); };
         // Pins the window caption instead of following the page title.
-        web.CoreWebView2.DocumentTitleChanged += delegate { Text = "玉麟君特效助手"; };
+        web.CoreWebView2.DocumentTitleChanged += delegate { Text = Program.AppTitle; };
         web.CoreWebView2.WebMessageReceived += (sender, e) =>
         {
             Uri u;
@@ -176,7 +176,7 @@ internal class MainForm : Form
             if (!trayTipShown)
             {
                 trayTipShown = true;
-                tray.ShowBalloonTip(3000, "玉麟君特效助手", "已最小化到托盘，服务仍在运行。右键托盘图标可退出。", ToolTipIcon.Info);
+                tray.ShowBalloonTip(3000, Program.AppTitle, "已最小化到托盘，服务仍在运行。右键托盘图标可退出。", ToolTipIcon.Info);
             }
             return;
         }
@@ -205,7 +205,7 @@ internal class MainForm : Form
             exiting = false;
             tray.Visible = true;
             Show();
-            MessageBox.Show(this, "重启失败：" + ex.Message, "玉麟君特效助手");
+            MessageBox.Show(this, "重启失败：" + ex.Message, Program.AppTitle);
             return;
         }
         Close();
